@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using Microsoft.FSharp.Core;
+
+namespace GDBAdapter {
+    public class Logger
+    {
+        internal FSharpOption<StreamWriter> textwriter;
+
+        /// <summary>
+        /// Logging is on only when the log file already exists. It is truncated and opened with
+        /// ReadWrite sharing so other processes can read it. A missing file or any open failure
+        /// leaves textwriter as None.
+        /// </summary>
+        public Logger(String logFile)
+        {
+            FSharpOption<StreamWriter> textwriter;
+            try
+            {
+
+                if (File.Exists(logFile))
+                {
+                    FileStream filestream = new FileStream(logFile, FileMode.Truncate, FileAccess.Write, FileShare.ReadWrite);
+                    // AutoFlush writes each line to the file at once, so the log is complete up to
+                    // any crash.
+                    StreamWriter streamwriter = new StreamWriter(filestream)
+                    {
+                        AutoFlush = true
+                    };
+                    textwriter = FSharpOption<StreamWriter>.Some(streamwriter);
+                }
+                else
+                {
+                    textwriter = null;
+
+                }
+            }
+            catch (Exception e)
+            {
+                textwriter = null;
+            }
+            this.textwriter = textwriter;
+        }
+
+        public void NullPrint<TFormat, TRest>(TFormat fmt, TRest rest)
+        {
+        }
+
+        public FSharpFunc<TFormat, Unit> Printfn<TFormat>(PrintfFormat<FSharpFunc<TFormat, Unit>, TextWriter, Unit, Unit> fmt)
+        {
+
+            // Locks on the Logger instance so that concurrent callers build their formatters one
+            // at a time.
+            lock (this)
+            {
+                return ExtraTopLevelOperators.PrintFormatLineToTextWriter(textwriter.Value, fmt);
+            }
+        }
+
+        public FSharpFunc<TFormat, Unit> Print<TFormat>(PrintfFormat<FSharpFunc<TFormat, Unit>, TextWriter, Unit, Unit> fmt)
+        {
+
+            lock (this)
+            {
+                return ExtraTopLevelOperators.PrintFormatToTextWriter(textwriter.Value, fmt);
+            }
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Collections;
+using Microsoft.FSharp.Core;
+
+namespace GDBAdapter
+{
+    /// <summary>
+    /// Value type over (DiagPort, ModemPort). Equality is ordinal on both fields. Ordering is by
+    /// DiagPort first, then ModemPort.
+    /// </summary>
+    public sealed class PortPair : IEquatable<PortPair>, System.Collections.IStructuralEquatable, IComparable<PortPair>, IComparable,
+       System.Collections.IStructuralComparable
+    {
+        [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
+        internal String DiagPort;
+        [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
+        internal String ModemPort;
+
+        public String Diag {
+            get { return this.DiagPort; }
+        }
+ 
+        public String Modem {
+            get { return this.ModemPort; }
+        }
+        public PortPair(String diag, String modem)
+        {
+            this.DiagPort = diag;
+            this.ModemPort = modem;
+        }
+        public Int32 CompareTo(PortPair obj)
+        {
+            // null sorts before any instance.
+            if ((object) obj == null)
+                return 1;
+            else
+            {
+                var c_cmp = String.CompareOrdinal(DiagPort, obj.DiagPort);
+                if (c_cmp < 0)
+                    return c_cmp;
+                else if (c_cmp > 0)
+                    return c_cmp;
+                else return String.CompareOrdinal(ModemPort, obj.ModemPort);
+            }
+        }
+
+        public Int32 CompareTo(object obj)
+        {
+            // Throws InvalidCastException for anything that is not a PortPair.
+            return CompareTo((PortPair)obj);
+        }
+
+        public Int32 CompareTo(object obj, System.Collections.IComparer comp)
+        {
+            // comp is ignored; ordering is always ordinal.
+            var tupledArg = (PortPair)obj;
+            if ((object) obj == null)
+                return 1;
+            else
+            {
+                var c_cmp = String.CompareOrdinal(DiagPort, tupledArg.DiagPort);
+                if (c_cmp < 0)
+                    return c_cmp;
+                else if (c_cmp > 0)
+                    return c_cmp;
+                else  return String.CompareOrdinal(this.ModemPort, tupledArg.ModemPort);
+            }
+        }
+
+        public Int32 GetHashCode(System.Collections.IEqualityComparer comp)
+        {
+            var hash_ = 0;
+            // Folds ModemPort and then DiagPort, with a null field counting as 0. It hashes the
+            // same two fields Equals compares, so equal pairs hash equal. For hash_ = 0, the first
+            // step is -1640531527 + h(ModemPort). Overflow wraps.
+            hash_ = -1640531527 + ((ModemPort != null ? ModemPort.GetHashCode() : 0) + ((hash_ << 6) + (hash_ >> 2)));
+            hash_ = -1640531527 + ((DiagPort != null ? DiagPort.GetHashCode() : 0) + ((hash_ << 6) + (hash_ >> 2)));
+            return hash_;
+        }
+
+        public override Int32 GetHashCode()
+        {
+            return GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+        }
+
+        public Boolean Equals(object obj, System.Collections.IEqualityComparer comp)
+        {
+            // comp is ignored; both fields are compared with string.Equals.
+            return obj is PortPair ? string.Equals(DiagPort, ((PortPair)obj).DiagPort) && string.Equals(ModemPort, ((PortPair)obj).ModemPort) : false;
+        }
+
+        public Boolean Equals(PortPair obj)
+        {
+            return (object) obj != null && string.Equals(DiagPort, obj.DiagPort) && string.Equals(ModemPort, obj.ModemPort);
+        }
+
+        public override Boolean Equals(object obj)
+        {
+            return obj is PortPair ? Equals((PortPair)obj) : false;
+        }
+    }
+}
