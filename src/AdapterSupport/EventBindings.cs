@@ -14,9 +14,9 @@ namespace AdapterSupport
         /// </summary>
         internal static FSharpOption<T> TryDequeue<T>(MsgQ<T> x, Unit unit)
         {
-            if (x.q.Count > 0)
+            if (x.Messages.Count > 0)
             {
-                return FSharpOption<T>.Some(x.q.Dequeue());
+                return FSharpOption<T>.Some(x.Messages.Dequeue());
             }
             return null;
         }
@@ -24,7 +24,7 @@ namespace AdapterSupport
         internal static void DrainQueue<T>(MsgQ<T> x, Unit unit)
         {
             // Empties the queue by taking one item at a time until none remain.
-            while (x.q.Count > 0)
+            while (x.Messages.Count > 0)
             {
                 FSharpOption<T> r = x.Get(1);
             }

@@ -42,7 +42,7 @@ namespace GDBAdapter
 			// The executable is the first module, with load order 1, so libraries reported later
 			// get 2, 3, and so on.
 			_entryModule = new DebuggedModule(0, 0, this.launchInfo.exe, 1);
-			_entryThread = new DebuggedThread();
+			_entryThread = new DebuggedThread() { _process = this };
 			_moduleList = new List<DebuggedModule>();
 			_moduleList.Add(_entryModule);
 			disposed = false;
@@ -59,10 +59,10 @@ namespace GDBAdapter
 		/// <summary>
 		/// Id and Name belong to the GDB process, not to the program being debugged.
 		/// </summary>
-		public int Id { get { return _gdbSession.gdbProcess.Id; } }
-		public string Name { get { return _gdbSession.gdbProcess.ProcessName; } }
+		public int Id { get { return _gdbSession.m_gdbProcess.Id; } }
+		public string Name { get { return _gdbSession.m_gdbProcess.ProcessName; } }
 		public bool IsPumpingDebugEvents { get { return _isPumpingDebugEvents; } }
-		public bool IsStopped { get { return _gdbSession._isStopped;  } }
+		public bool IsStopped { get { return _gdbSession.IsStopped();  } }
 		public int PollThreadId { get { return _pollThreadId; } }
 		public GDBSession Session { get { return _gdbSession; } }
 
@@ -323,13 +323,13 @@ namespace GDBAdapter
 
 		internal VariableInformation[] GetVariables(FSharpList<MIAst.Value> varList)
 		{
-			var vars = varList.Select(x => new VariableObject(this, x));
+			var vars = varList.Select(new AdapterSupport.ClosureFactories.NamedVariableFactory { @this = this }.Invoke);
 			return vars.Cast<VariableInformation>().ToArray();
 		}	// GetVariables()
 
 		internal VariableInformation[] GetVariablesFromNames(FSharpList<MIAst.Value> varList)
 		{
-			var vars = varList.Select(x => new VariableObject(this, x));
+			var vars = varList.Select(new AdapterSupport.ClosureFactories.VariableObjectFactory { @this = this }.Invoke);
 			return vars.Cast<VariableInformation>().ToArray();
 		}	// GetVariablesFromNames
 
@@ -373,7 +373,7 @@ namespace GDBAdapter
 		{
 			// Step out reaches this method directly without a stop record, so the stopped flag is
 			// set here as well.
-			_gdbSession._isStopped = true;
+			_gdbSession.Stopped();
 			UpdateContext();
 			_callback.OnStepComplete(_entryThread);
 		}	// OnStepComplete
@@ -409,7 +409,7 @@ namespace GDBAdapter
 				{
 					// A SIGINT that Break did not request is passed to whoever waits on
 					// interruptSem.
-					this._gdbSession.interruptSem.Release();
+					this._gdbSession.Interrupted();
 				}
 			}
 			else if (string.Equals(msg, "SIGABRT"))
@@ -484,7 +484,7 @@ namespace GDBAdapter
 						// The stopped flag is set before dispatch so the handlers and IsStopped
 						// see the target stopped. A stop without "reason" leaves the flag as it
 						// was.
-						this._gdbSession._isStopped = true;
+						this._gdbSession.Stopped();
 						string reason = result["reason"].String;
 						if (string.Equals(reason, "exited") || string.Equals(reason, "exited-normally"))
 						{

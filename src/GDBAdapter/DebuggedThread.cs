@@ -11,6 +11,7 @@ namespace GDBAdapter
 		internal int _id;
 		internal FrameContext[] _stackFrames; // We only care about the current one, but we keep the entire array so other code blocks can continue to use it.
 		internal bool disposed;
+		internal DebuggedProcess _process; // the process whose variables its frames hold
 
 		public DebuggedThread()
 		{

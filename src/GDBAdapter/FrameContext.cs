@@ -19,6 +19,23 @@ namespace GDBAdapter
             // A frame without "level" is treated as level 0.
             this.level = frame.ContainsKey("level") ? LanguagePrimitives.ParseInt32(frame["level"].String) : 0;
         }
+        /// <summary>
+        /// A frame of the thread's stack, with its arguments and locals made while it is selected.
+        /// </summary>
+        public FrameContext(GDBSession session, DebuggedThread thread, MIAst.Value frame)
+            : this(frame.Map, new VariableInformation[0], new VariableInformation[0])
+        {
+            session.StackSelectFrame(this.level);
+            this.args = thread._process.GetVariables(session.StackListArguments(this.level));
+            this.locals = thread._process.GetVariables(session.StackListLocals());
+        }
+        /// <summary>
+        /// Deletes the frame's variable objects in GDB once the stop it belongs to is over.
+        /// </summary>
+        public void FreeThreadContext()
+        {
+            new FrameContextCleanups.FrameContextCleaner().Invoke(this);
+        }
         public void Dispose()
         {
             this.cleanup();

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.ComponentModel;
 using Microsoft.FSharp.Core;
-using MIAst;
+using GDBAdapter.MIAst;
 using AdapterSupport;
 
 namespace GDBAdapter
@@ -30,11 +30,25 @@ namespace GDBAdapter
             this.completed = false;
 
             // Handlers are attached here, so they are in place before Start runs the worker.
-            var readerLoop = new EventBindings.OutputReaderLoop(this);
+            var readerLoop = new EventBindings.OutputReaderLoop { @this = this };
             worker.DoWork += (sender, e) => readerLoop.Invoke(e);
 
-            var completedFlagSetter = new EventBindings.CompletedFlagSetter(this);
+            var completedFlagSetter = new EventBindings.CompletedFlagSetter { @this = this };
             worker.RunWorkerCompleted += (sender, e) => completedFlagSetter.Invoke(e);
+        }
+
+        /// <summary>
+        /// Reads GDB's output up to its first prompt, line by line into the trace log, before the
+        /// worker reads the rest.
+        /// </summary>
+        public void WaitForPrompt()
+        {
+            string line;
+            do
+            {
+                line = this.gdbProcess.StandardOutput.ReadLine();
+                Log.GDBTrace.Invoke(line);
+            } while (line != null && !line.StartsWith("(gdb)"));
         }
 
         /// <summary>

@@ -294,6 +294,21 @@ namespace GDBAdapter
             }
             return FSharpList<MIAst.Value>.Empty;
         }
+        /// <summary>
+        /// The frames of -stack-list-frames from lowFrame to highFrame, or to the outermost frame
+        /// when highFrame is None, of the given thread, or of the selected thread when it is 0.
+        /// </summary>
+        public FSharpList<MIAst.Value> StackListFrames(int lowFrame, FSharpOption<int> highFrame, int threadId, FSharpOption<int> optionalTimeout)
+        {
+            var command = @"-stack-list-frames" + (threadId != 0 ? " --thread " + threadId.ToString() : "")
+                + " " + lowFrame.ToString() + " " + (highFrame != null ? highFrame.Value.ToString() : int.MaxValue.ToString());
+            var res = this.ExecuteCommandWithTimeout(command, optionalTimeout);
+            if (res is MIAst.ResultRecord.Done done && done.item.ContainsKey("stack"))
+            {
+                return done.item["stack"]["frame"].Multi;
+            }
+            return FSharpList<MIAst.Value>.Empty;
+        }
         public FSharpMap<string, MIAst.Value> StackInfoFrame()
         {
             var command = @"-stack-info-frame";

@@ -28,6 +28,17 @@ namespace GDBAdapter
             internal DebugFormatter()
             {
             }
+
+            /// <summary>
+            /// Formats one line into the trace log; with no log file the line goes nowhere.
+            /// </summary>
+            public override Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.Unit>, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit> format)
+            {
+                Logger logger = gdbOutputLogger;
+                if (logger.textwriter != null)
+                    return logger.Printfn(format);
+                return Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.Unit>.FromConverter(x => { logger.NullPrint(format, x); return null; });
+            }
         }
     }
 }

@@ -43,6 +43,15 @@ namespace GDBAdapter
         }
 
 
+        /// <summary>
+        /// The variable object that GDB creates, under a name of its own, for an expression in the
+        /// selected frame.
+        /// </summary>
+        public VariableObject(DebuggedProcess debuggedProcess, string expression)
+            : this(debuggedProcess, "*", expression, debuggedProcess._gdbSession.VarCreate("-", "*", expression))
+        {
+        }
+
         public void Dispose()
         {
             cleanup();
@@ -66,7 +75,7 @@ namespace GDBAdapter
 
             // Each child wraps the attribute map the debugger returned for it, and its "exp" field
             // becomes the display name.
-            return varListChildren.Select(x => new VariableObject(debuggedProcess, null, x["exp"].String, x)).Cast<VariableInformation>().ToArray();
+            return varListChildren.Select(new AdapterSupport.ClosureFactories.ExpressionVariableFactory { @this = this }.Invoke).Cast<VariableInformation>().ToArray();
         }
 
         internal bool IsAECHARString()

@@ -115,3 +115,12 @@ namespace GDBAdapter
         }
     }
 }
+
+namespace GDBAdapter
+{
+    /// <summary>The one device manager, the one that PortDiscovery creates.</summary>
+    public static class DeviceManager
+    {
+        public static _DeviceManager Instance => PortDiscovery.DeviceManager;
+    }
+}
