@@ -46,7 +46,7 @@ class Program : IEngineCallback
         var clients = new Dictionary<string, object>();
         var thread = process.GetThreads()[0];
         string line;
-        while ((line = Console.In.ReadLine()) != null)
+        while ((line = Console.In.ReadLine()) != null && line != "quit")
         {
             var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0)
@@ -85,11 +85,6 @@ class Program : IEngineCallback
                     case "mem":
                         output.WriteLine(string.Join(" ", process.ReadMemory(Convert.ToUInt32(words[1], words[1].StartsWith("0x") ? 16 : 10), uint.Parse(words[2]))));
                         break;
-                    case "quit":
-                        quitting = true;
-                        pump.Join();
-                        process.Terminate();
-                        return 0;
                     default:
                         output.WriteLine("commands: break FILE:LINE, clear FILE:LINE, run, continue, step, next, out, pause, where, vars, regs, mem ADDRESS COUNT, quit");
                         break;
@@ -100,9 +95,10 @@ class Program : IEngineCallback
                 output.WriteLine("error: " + e.Message);
             }
         }
+        // The pump still runs, to dispatch the stop that interrupting a running program brings.
+        process.Terminate();
         quitting = true;
         pump.Join();
-        process.Terminate();
         return 0;
     }
 

@@ -218,7 +218,7 @@ namespace GDBAdapter
 			if (launchInfo.isDeviceTarget)
 				_gdbSession.ExecContinue();
 			else
-				this._gdbSession.ExecuteCommandWithTimeout("-exec-run", null);
+				this._gdbSession.ExecRun();
 			// Pumping is enabled only after the run or continue command has been issued.
 			_isPumpingDebugEvents = true;
 

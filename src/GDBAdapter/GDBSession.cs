@@ -370,6 +370,7 @@ namespace GDBAdapter
         }
         public void ExecRun()
         {
+            m_isStopped = false;
             var command = @"-exec-run";
             var res = this.ExecuteCommandWithTimeout(command, null);
         }
