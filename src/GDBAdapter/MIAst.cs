@@ -173,12 +173,17 @@ namespace GDBAdapter.MIAst
             }
         }
 
-        public class NullObRecord : OutOfBandRecord
+        public abstract class WithText : OutOfBandRecord
         {
             public readonly string item;
-            internal NullObRecord(string item) { this.item = item; }
+            internal WithText(string item) { this.item = item; }
+            public override string ToString() => GetType().Name + " \"" + item + "\"";
+        }
+
+        public class NullObRecord : WithText
+        {
+            internal NullObRecord(string item) : base(item) { }
             public override int Tag => tag_NullObRecord;
-            public override string ToString() => "NullObRecord \"" + item + "\"";
         }
 
         public abstract class WithResults : OutOfBandRecord
@@ -218,28 +223,22 @@ namespace GDBAdapter.MIAst
             public override int Tag => tag_ThreadGroupRemoved;
         }
 
-        public class ConsoleStreamOutput : OutOfBandRecord
+        public class ConsoleStreamOutput : WithText
         {
-            public readonly string item;
-            internal ConsoleStreamOutput(string item) { this.item = item; }
+            internal ConsoleStreamOutput(string item) : base(item) { }
             public override int Tag => tag_ConsoleStreamOutput;
-            public override string ToString() => "ConsoleStreamOutput \"" + item + "\"";
         }
 
-        public class TargetStreamOutput : OutOfBandRecord
+        public class TargetStreamOutput : WithText
         {
-            public readonly string item;
-            internal TargetStreamOutput(string item) { this.item = item; }
+            internal TargetStreamOutput(string item) : base(item) { }
             public override int Tag => tag_TargetStreamOutput;
-            public override string ToString() => "TargetStreamOutput \"" + item + "\"";
         }
 
-        public class LogStreamOutput : OutOfBandRecord
+        public class LogStreamOutput : WithText
         {
-            public readonly string item;
-            internal LogStreamOutput(string item) { this.item = item; }
+            internal LogStreamOutput(string item) : base(item) { }
             public override int Tag => tag_LogStreamOutput;
-            public override string ToString() => "LogStreamOutput \"" + item + "\"";
         }
     }
 
