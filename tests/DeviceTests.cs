@@ -10,7 +10,7 @@ namespace GDBAdapter.Tests
     {
         const string Ports = "{86e0d1e0-8089-11d0-9ce4-08003e301f73}";
         const string Modems = "{2c7089aa-2e0e-11d1-b114-00c04fc2aae4}";
-        static readonly string Folder = Path.Combine(Path.GetTempPath(), "GDBAdapter.Tests");
+        static readonly string Folder = Engine.Built;
 
         static DeviceTests()
         {

@@ -16,7 +16,7 @@ namespace GDBAdapter.Tests
     /// </summary>
     sealed class Engine : IEngineCallback, IDisposable
     {
-        static readonly string Built = Path.Combine(Path.GetTempPath(), "GDBAdapter.Tests");
+        internal static readonly string Built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "built");
         public readonly DebuggedProcess Process;
         readonly List<(string name, object[] args)> events = new List<(string, object[])>();
         readonly Thread pump;
