@@ -23,6 +23,7 @@ namespace GDBAdapter.Tests
                 Assert.Same(engine.Thread, engine.Next("OnThreadStart")[0]);
                 Assert.Equal(2u, ((DebuggedModule)engine.Next("OnModuleLoad")[0]).GetLoadOrder());
                 Assert.Equal(0u, engine.Next("OnProcessExit")[0]);
+                Assert.True(engine.Process.Session.Process.WaitForExit(5000), "GDB did not end");
             }
         }
     }
