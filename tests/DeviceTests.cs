@@ -45,11 +45,11 @@ namespace GDBAdapter.Tests
             return new LaunchInfo(exe, "", dir, "", options, 0, 0, 0, 0);
         }
 
-        static string File(string name)
+        static string EmptyFile(string name)
         {
             var path = Path.Combine(Folder, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, "");
+            File.WriteAllText(path, "");
             return path;
         }
 
@@ -57,7 +57,7 @@ namespace GDBAdapter.Tests
         public void GatewayDeviceRunsThroughTheLauncherAndGdbserver()
         {
             var elf = Engine.Build("hello", ".elf");
-            File("modules/other.elf");
+            EmptyFile("modules/other.elf");
             var options = "TARGETDEVICE=BREW MP Gateway\r\nAPPID=0x1234\r\nSOLIBPATH=" + Path.Combine(Folder, "modules");
             var server = Process.Start(new ProcessStartInfo("gdbserver", "--once :60891 " + elf) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             using (var engine = new Engine(Launch(elf, options, Folder)))
@@ -80,7 +80,7 @@ namespace GDBAdapter.Tests
         [InlineData("COM7")] // the modem's port
         public void ComPortDeviceGetsTheDiagnosticsAndModemPortsOfThePhone(string targetDevice)
         {
-            var launchInfo = Launch(File("phone.elf"), "TARGETDEVICE=" + targetDevice + "\r\nAPPID=");
+            var launchInfo = Launch(EmptyFile("phone.elf"), "TARGETDEVICE=" + targetDevice + "\r\nAPPID=");
             Assert.Equal(new PortPair("COM5", "COM7"), launchInfo.portPair);
             Assert.Equal((" -port COM5", @"\\.\COM7"), (launchInfo.LaunchParam, launchInfo.RemoteTarget));
         }
@@ -88,17 +88,17 @@ namespace GDBAdapter.Tests
         [Fact]
         public void UnknownComPortIsAnInvalidDevice()
         {
-            var error = Assert.Throws<ArgumentException>(() => Launch(File("phone.elf"), "TARGETDEVICE=COM99"));
+            var error = Assert.Throws<ArgumentException>(() => Launch(EmptyFile("phone.elf"), "TARGETDEVICE=COM99"));
             Assert.Equal("Invalid Device COM99", error.Message);
         }
 
         [Fact]
         public void LaunchInfoRules()
         {
-            var device = Launch(File("upper.ELF"), "TARGETDEVICE=BREW MP 1\r\nCONNECTIONTIMEOUT=5\r\nSOLIBPATH=/libs", "/work/app_ReleaseG");
+            var device = Launch(EmptyFile("upper.ELF"), "TARGETDEVICE=BREW MP 1\r\nCONNECTIONTIMEOUT=5\r\nSOLIBPATH=/libs", "/work/app_ReleaseG");
             Assert.Equal((true, "arm-none-eabi-gdb.exe", ":60891", new PortPair("", "")), (device.IsDeviceTarget, device.GDB, device.RemoteTarget, device.portPair));
             Assert.Equal((5u, "/libs", "/work"), (device.ConnectionTimeout, device.SoLibPath, device.WorkingDirectory));
-            var local = Launch(File("local"), "CONNECTIONTIMEOUT=soon", "/work/app");
+            var local = Launch(EmptyFile("local"), "CONNECTIONTIMEOUT=soon", "/work/app");
             Assert.Equal((false, "gdb.exe", 10u, "", "/work/app"), (local.IsDeviceTarget, local.GDB, local.ConnectionTimeout, local.SoLibPath, local.WorkingDirectory));
             Assert.Equal((10u, "/work"), (Launch(local.Exe, "", "/work/app_Debug").ConnectionTimeout, Launch(local.Exe, "", "/work/app_Release").WorkingDirectory));
             Assert.Throws<ArgumentException>(() => Launch(Path.Combine(Folder, "missing.elf"), ""));
@@ -107,10 +107,10 @@ namespace GDBAdapter.Tests
         [Fact]
         public void AdditionalModulesAreTheOtherElfFilesOfTheSearchFolders()
         {
-            File("first/a.elf");
-            File("first/main.elf");
-            File("first/notes.txt");
-            File("second/b.elf");
+            EmptyFile("first/a.elf");
+            EmptyFile("first/main.elf");
+            EmptyFile("first/notes.txt");
+            EmptyFile("second/b.elf");
             var search = string.Join(";", Path.Combine(Folder, "first"), Path.Combine(Folder, "second"), Path.Combine(Folder, "none"));
             Assert.Equal(",a,b", GDBLauncher.AdditionalModules(search, "main"));
         }

@@ -59,6 +59,16 @@ namespace GDBAdapter.Tests
             return exe;
         }
 
+        /// <summary>Runs programs/NAME.c to a breakpoint at one of its lines.</summary>
+        public static Engine StopAt(string program, uint line)
+        {
+            var engine = new Engine(program);
+            engine.Process.SetBreakpoint(program + ".c", line, program + ":" + line);
+            engine.Process.ResumeFromLaunch();
+            engine.Next("OnBreakpoint");
+            return engine;
+        }
+
         public DebuggedThread Thread => Process.GetThreads()[0];
 
         /// <summary>Waits for the next event of that name, skipping the others before it.</summary>

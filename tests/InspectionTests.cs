@@ -10,14 +10,7 @@ namespace GDBAdapter.Tests
     public class InspectionTests
     {
         /// <summary>inspect.c stopped in show(), called from main.</summary>
-        static Engine StopInShow()
-        {
-            var engine = new Engine("inspect");
-            engine.Process.SetBreakpoint("inspect.c", 9, "show");
-            engine.Process.ResumeFromLaunch();
-            engine.Next("OnBreakpoint");
-            return engine;
-        }
+        static Engine StopInShow() => Engine.StopAt("inspect", 9);
 
         static VariableInformation Named(VariableInformation[] variables, string name) => variables.Single(v => v.m_name == name);
 

@@ -67,11 +67,8 @@ namespace GDBAdapter.Tests
         [Fact]
         public void ContinueAndExecuteRunToTheNextStopThenToTheEnd()
         {
-            using (var engine = new Engine("hello"))
+            using (var engine = Engine.StopAt("hello", 8))
             {
-                engine.Process.SetBreakpoint("hello.c", 8, "return");
-                engine.Process.ResumeFromLaunch();
-                engine.Next("OnBreakpoint");
                 engine.Process.Execute(engine.Thread);
                 engine.Next("OnBreakpoint");
                 Assert.Equal("8", engine.Process.GetFunctionLocals(engine.Thread.Context).Single().m_value);
@@ -83,11 +80,8 @@ namespace GDBAdapter.Tests
         [Fact]
         public void StepIntoOverAndOutReportTheNewPosition()
         {
-            using (var engine = new Engine("hello"))
+            using (var engine = Engine.StopAt("hello", 14))
             {
-                engine.Process.SetBreakpoint("hello.c", 14, "call");
-                engine.Process.ResumeFromLaunch();
-                engine.Next("OnBreakpoint");
                 engine.Process.Step(engine.Thread, (uint)enum_STEPKIND.STEP_INTO, 0);
                 Assert.Same(engine.Thread, engine.Next("OnStepComplete")[0]);
                 Assert.Equal(("add", 7u), (engine.Thread.Context.FunctionName, engine.Line()));
