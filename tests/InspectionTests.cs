@@ -49,7 +49,7 @@ namespace GDBAdapter.Tests
                 Assert.Equal(new[] { "x = 3", "y = 4" }, p.children.Select(c => c.m_name + " = " + c.m_value));
                 var name = Named(args, "name");
                 Assert.Equal("AECHAR *", name.m_typeName);
-                Assert.StartsWith("Hi\0", name.m_value);
+                Assert.Equal("Hi", name.m_value);
                 Assert.Empty(name.children);
                 Assert.Equal("7", Named(engine.Process.GetFunctionLocals(frames[0]), "total").m_value);
                 Assert.Equal("7", Named(engine.Process.GetFunctionLocals(frames[1]), "count").m_value);

@@ -69,6 +69,7 @@ namespace GDBAdapter.Tests
             var names = (ResultRecord.Done)Result("^done,register-names=[\"rax\",\"\",\"rbx\"]");
             Assert.Equal(new[] { "rax", "", "rbx" }, names.item["register-names"].List.Select(v => v.String));
             Assert.Empty(((ResultRecord.Done)Result("^done,locals=[]")).item["locals"].List);
+            Assert.Equal("0x4020 \\\"segv\\\"", ((ResultRecord.Done)Result("^done,value=\"0x4020 \\\"segv\\\"\"")).item["value"].String);
         }
 
         [Theory]

@@ -132,7 +132,7 @@ namespace GDBAdapter.Tests
                 var libm = (DebuggedModule)engine.Next("OnModuleLoad")[0];
                 Assert.Equal((4u, "libm.so.6"), (libm.GetLoadOrder(), System.IO.Path.GetFileName(libm.Name)));
                 Assert.Same(libm, engine.Next("OnModuleUnload")[0]);
-                engine.Next("OnProcessExit");
+                Assert.Equal(10u, engine.Next("OnProcessExit")[0]);
             }
         }
 

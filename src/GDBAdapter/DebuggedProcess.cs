@@ -488,9 +488,9 @@ namespace GDBAdapter
 						string reason = result["reason"].String;
 						if (string.Equals(reason, "exited") || string.Equals(reason, "exited-normally"))
 						{
-							// Both exit reasons always report exit code 0, after which the GDB
-							// process is killed.
-							_callback.OnProcessExit(0u);
+							// GDB writes the exit code in octal and leaves it out when it is 0, after
+							// which the GDB process is killed.
+							_callback.OnProcessExit(result.ContainsKey("exit-code") ? Convert.ToUInt32(result["exit-code"].String, 8) : 0u);
 							this._gdbSession.Kill();
 						}
 						else if (string.Equals(reason, "breakpoint-hit"))

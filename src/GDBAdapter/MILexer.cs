@@ -94,9 +94,9 @@ namespace GDBAdapter
                 case 13:
                     return MIParser.token.NL;
                 case 14:
-                    // Trim strips every leading and trailing quote, so a string ending in an
-                    // escaped quote also loses that quote.
-                    return MIParser.token.NewCSTRING(lexeme(lexbuf).Trim(new char[] { '"' }));
+                    // Only the opening and the closing quote of the lexeme are dropped.
+                    string text = lexeme(lexbuf);
+                    return MIParser.token.NewCSTRING(text.Substring(1, text.Length - 2));
                 case 15:
                     return ident(lexeme(lexbuf));
                 case 16:

@@ -228,11 +228,11 @@ namespace GDBAdapter
                         // Takes the address of element 0 so that arrays and pointers both yield
                         // the first character's address.
                         uint varAddr = Microsoft.FSharp.Core.LanguagePrimitives.ParseUInt32(this.debuggedProcess._gdbSession.DataEvaluateExpression("&(" + varExpr + ")[0]"));
-                        // Reads 2 bytes per character, 400 bytes for 200 characters. The decode is
-                        // not cut at a terminating zero, and a token outside 0..255 throws from
+                        // Reads 2 bytes per character, 400 bytes for 200 characters, and keeps the
+                        // text before the first zero character. A token outside 0..255 throws from
                         // the checked cast.
                         byte[] bytes = Array.ConvertAll(this.debuggedProcess._gdbSession.DataReadMemory(varAddr, 2 * MAX_STRING_SIZE), x => checked((byte)Microsoft.FSharp.Core.LanguagePrimitives.ParseUInt32(x)));
-                        value = System.Text.Encoding.Unicode.GetString(bytes);
+                        value = System.Text.Encoding.Unicode.GetString(bytes).Split('\0')[0];
                     }
                     else if (Attributes.ContainsKey("value") && Attributes["value"].String.Length > 0)
                     {

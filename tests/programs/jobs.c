@@ -38,7 +38,7 @@ int main(int argc, char **argv)
     {
         void *libm = dlopen("libm.so.6", RTLD_NOW);
         dlclose(libm);
-        return 0;
+        return 10;
     }
     int *nowhere = 0;
     return *nowhere;
