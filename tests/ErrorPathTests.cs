@@ -1,8 +1,6 @@
 using System.Threading;
-using AdapterSupport;
 using GDBAdapter.MIAst;
 using Microsoft.FSharp.Core;
-using Microsoft.FSharp.Text.Lexing;
 using Xunit;
 
 namespace GDBAdapter.Tests
@@ -15,8 +13,7 @@ namespace GDBAdapter.Tests
             using (var engine = new Engine("hello"))
             {
                 engine.Process.RemoveBreakpoint(0, new object());
-                var stop = MIParser.tables().Interpret(new EventBindings.TokenLexer(), LexBuffer<char>.FromString("*stopped,reason=\"breakpoint-hit\",disp=\"keep\""), 0);
-                engine.Process.Session.m_outputReader.obQ.Post(((MIOutput.OutOfBand)stop).item);
+                engine.Process.Session.m_outputReader.obQ.Post(ReadingTests.OutOfBand("*stopped,reason=\"breakpoint-hit\",disp=\"keep\""));
                 Thread.Sleep(300);
                 Assert.True(engine.Process.IsStopped);
                 Assert.Empty(engine.Seen());

@@ -17,7 +17,7 @@ namespace GDBAdapter.Tests
 
         static ResultRecord Result(string line) => ((MIOutput.Result)Read(line)).item;
 
-        static OutOfBandRecord OutOfBand(string line) => ((MIOutput.OutOfBand)Read(line)).item;
+        internal static OutOfBandRecord OutOfBand(string line) => ((MIOutput.OutOfBand)Read(line)).item;
 
         [Fact]
         public void ResultRecordsOfEachClass()
