@@ -10,7 +10,7 @@ namespace GDBAdapter.Tests
     public class InspectionTests
     {
         /// <summary>inspect.c stopped in show(), called from main.</summary>
-        static Engine StopInShow() => Engine.StopAt("inspect", 9);
+        static Engine StopInShow() => Engine.StopAt("inspect", 8);
 
         static VariableInformation Named(VariableInformation[] variables, string name) => variables.Single(v => v.m_name == name);
 
@@ -33,7 +33,7 @@ namespace GDBAdapter.Tests
                 uint line = 0, args = 0, locals = 0;
                 Assert.True(engine.Process.GetSourceInformation(frames[1], ref file, ref function, ref line, ref args, ref locals));
                 var source = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "programs", "inspect.c");
-                Assert.Equal((source, "main", 20u, 0u, 3u), (file, function, line, args, locals));
+                Assert.Equal((source, "main", 16u, 0u, 3u), (file, function, line, args, locals));
             }
         }
 

@@ -226,8 +226,8 @@ namespace GDBAdapter
                     {
                         string varExpr = this.debuggedProcess._gdbSession.VarInfoPathExpression(this.Attributes["name"].String);
                         // Takes the address of element 0 so that arrays and pointers both yield
-                        // the first character's address.
-                        uint varAddr = Microsoft.FSharp.Core.LanguagePrimitives.ParseUInt32(this.debuggedProcess._gdbSession.DataEvaluateExpression("&(" + varExpr + ")[0]"));
+                        // the first character's address; GDB may follow it with " <symbol>".
+                        uint varAddr = Microsoft.FSharp.Core.LanguagePrimitives.ParseUInt32(this.debuggedProcess._gdbSession.DataEvaluateExpression("&(" + varExpr + ")[0]").Split(' ')[0]);
                         // Reads 2 bytes per character, 400 bytes for 200 characters, and keeps the
                         // text before the first zero character. A token outside 0..255 throws from
                         // the checked cast.

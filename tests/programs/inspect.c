@@ -1,7 +1,6 @@
-#include <stdlib.h>
-
 typedef unsigned short AECHAR;
 struct pt { int x, y; };
+AECHAR title[4] = { 'H', 'i', 0, '!' };
 
 int show(struct pt p, AECHAR *name)
 {
@@ -11,10 +10,7 @@ int show(struct pt p, AECHAR *name)
 
 int main(void)
 {
-    AECHAR *name = malloc(8 * sizeof(AECHAR));
-    name[0] = 'H';
-    name[1] = 'i';
-    name[2] = 0;
+    AECHAR *name = title;
     struct pt p = { 3, 4 };
     int count = 7;
     return show(p, name) - count;
