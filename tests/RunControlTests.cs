@@ -91,6 +91,26 @@ namespace GDBAdapter.Tests
                 engine.Process.Step(engine.Thread, (uint)enum_STEPKIND.STEP_OUT, 0);
                 engine.Next("OnStepComplete");
                 Assert.Equal(("main", 14u), (engine.Thread.Context.FunctionName, engine.Line()));
+
+                // Step out runs the rest of the function: the second add returns 7 + 1.
+                engine.Process.Step(engine.Thread, (uint)enum_STEPKIND.STEP_OVER, 0);
+                engine.Next("OnStepComplete");
+                engine.Process.Step(engine.Thread, (uint)enum_STEPKIND.STEP_INTO, 0);
+                engine.Next("OnStepComplete");
+                engine.Process.Step(engine.Thread, (uint)enum_STEPKIND.STEP_OUT, 0);
+                engine.Next("OnStepComplete");
+                engine.Process.Step(engine.Thread, (uint)enum_STEPKIND.STEP_OVER, 0);
+                engine.Next("OnStepComplete");
+                Assert.Equal("8", engine.Process.GetFunctionLocals(engine.Thread.Context).Single(v => v.m_name == "total").m_value);
+
+                // A step out that GDB refuses in the outermost frame ends where it began.
+                engine.Process.Step(engine.Thread, (uint)enum_STEPKIND.STEP_OUT, 0);
+                engine.Next("OnStepComplete");
+                Assert.Equal(("main", 16u, true), (engine.Thread.Context.FunctionName, engine.Line(), engine.Process.IsStopped));
+
+                // -exec-return pops a frame and leaves the program stopped.
+                engine.Process.Session.ExecReturn();
+                Assert.True(engine.Process.IsStopped);
             }
         }
 

@@ -269,9 +269,9 @@ namespace GDBAdapter
 		}	// RemoveBreakpoint
 			
 		/// <summary>
-		/// Step into and step over only start the step, and completion arrives later as an
-		/// end-stepping-range stop. Step out returns at once, and its Done result is treated as the
-		/// finished step.
+		/// Each step only starts the step, and completion arrives later as an end-stepping-range
+		/// stop, or a function-finished one for step out. A step out that GDB refuses, as in the
+		/// outermost frame, ends where it began.
 		/// </summary>
 		public void Step(DebuggedThread thread, uint uStepKind, uint uStepUnit)
 		{
@@ -285,11 +285,10 @@ namespace GDBAdapter
 					this._gdbSession.ExecNext();
 					break;
 				case enum_STEPKIND.STEP_OUT:
-					MIAst.ResultRecord result = this._gdbSession.ExecReturn();
-					if (result.Tag == MIAst.ResultRecord.tag_Done)
+					MIAst.ResultRecord result = this._gdbSession.ExecFinish();
+					if (result.Tag == MIAst.ResultRecord.tag_Error)
 					{
-						var onepart = result as MIAst.ResultRecord.Done;
-						OnStepComplete(onepart.item);
+						OnStepComplete(MapModule.Empty<string, MIAst.Value>());
 					}
 					break;
 				default:
@@ -371,7 +370,7 @@ namespace GDBAdapter
 
 		internal void OnStepComplete(FSharpMap<string,MIAst.Value> result)
 		{
-			// Step out reaches this method directly without a stop record, so the stopped flag is
+			// A refused step out reaches this method without a stop record, so the stopped flag is
 			// set here as well.
 			_gdbSession.Stopped();
 			UpdateContext();
@@ -497,7 +496,7 @@ namespace GDBAdapter
 						{
 							OnBreakpointHit(result);
 						}
-						else if (string.Equals(reason, "end-stepping-range"))
+						else if (string.Equals(reason, "end-stepping-range") || string.Equals(reason, "function-finished"))
 						{
 							OnStepComplete(result);
 						}

@@ -445,9 +445,21 @@ namespace GDBAdapter
             var command = @"-exec-next";
             var res = this.ExecuteCommandWithTimeout(command, null);
         }
-        public MIAst.ResultRecord ExecReturn()
+        /// <summary>
+        /// Runs the rest of the innermost function; the step ends with its function-finished stop.
+        /// </summary>
+        public MIAst.ResultRecord ExecFinish()
         {
             m_isStopped = false;
+            //this function always operate on frame 0
+            this.StackSelectFrame(0);
+            return this.ExecuteCommandWithTimeout(@"-exec-finish", null);
+        }
+        /// <summary>
+        /// GDB pops frame 0 at once, and the program stays stopped.
+        /// </summary>
+        public MIAst.ResultRecord ExecReturn()
+        {
             //this function always operate on frame 0
             this.StackSelectFrame(0);
             return this.ExecuteCommandWithTimeout(@"-exec-return", null);
