@@ -42,6 +42,9 @@ namespace GDBAdapter.Tests
             using (var engine = new Engine("jobs"))
             {
                 var session = engine.Process.Session;
+                var slow = session.ExecuteCommandWithTimeout("-interpreter-exec console \"shell sleep 1\"", FSharpOption<int>.Some(300));
+                Assert.Equal("timeout", ((ResultRecord.Error)slow).item);
+                Assert.Equal("2", session.DataEvaluateExpression("1+1")); // not the late reply to the shell
                 session.ExecuteCommand("-exec-arguments loop");
                 engine.Process.ResumeFromLaunch();
                 var busy = session.ExecuteCommandWithTimeout("-stack-info-depth", FSharpOption<int>.Some(300));

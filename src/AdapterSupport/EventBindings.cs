@@ -136,7 +136,14 @@ namespace AdapterSupport
                             // out-of-band queue.
                             if (curOutput is MIOutput.Result)
                             {
-                                @this.resultQ.Post(((MIOutput.Result)curOutput).item);
+                                // A reply owed to a command that timed out is dropped.
+                                lock (@this.resultQ.Messages)
+                                {
+                                    if (@this.lateResults > 0)
+                                        @this.lateResults--;
+                                    else
+                                        @this.resultQ.Post(((MIOutput.Result)curOutput).item);
+                                }
                             }
                             else if (curOutput is MIOutput._NullRecord)
                                 { }

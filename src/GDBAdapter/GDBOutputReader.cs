@@ -17,6 +17,8 @@ namespace GDBAdapter
         internal MsgQ<ResultRecord> resultQ;
         internal MsgQ<OutOfBandRecord> obQ;
         internal Boolean completed;
+        /// <summary>Replies still owed to commands that timed out, dropped as they come.</summary>
+        internal int lateResults;
 
         public GDBOutputReader(Process gdbProcess) {
             this.gdbProcess = gdbProcess;
