@@ -74,6 +74,25 @@ namespace GDBAdapter.Tests
             Assert.True(server.WaitForExit(5000));
         }
 
+        [Fact]
+        public void LauncherThatWritesMoreThanAPipeHoldsIsWaitedFor()
+        {
+            var launcher = EmptyFile("noisy/bin/cdblauncher.exe");
+            File.WriteAllText(launcher, "#!/bin/sh\necho one; echo two; head -c 200000 /dev/zero; head -c 200000 /dev/zero >&2\n");
+            Process.Start("chmod", "+x " + launcher).WaitForExit();
+            var toolset = Environment.GetEnvironmentVariable("BREWMP_TOOLSET");
+            Environment.SetEnvironmentVariable("BREWMP_TOOLSET", Path.Combine(Folder, "noisy"));
+            try
+            {
+                var launch = System.Threading.Tasks.Task.Run(() => GDBLauncher.LaunchCDB(Launch(EmptyFile("phone.elf"), "TARGETDEVICE=BREW MP 1\r\nAPPID=")));
+                Assert.True(launch.Wait(10000), "the launcher was left blocked on its output");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BREWMP_TOOLSET", toolset);
+            }
+        }
+
         [Theory]
         [InlineData("COM5")] // the Diagnostics port
         [InlineData("COM6 : NMEA")] // the NMEA port, swapped for its Diagnostics sibling

@@ -44,9 +44,12 @@ namespace GDBAdapter {
           GDBAdapter.Log.GDBTrace.Invoke(cdblaunch.StartInfo.FileName + " " + cdblaunch.StartInfo.Arguments);
           if (!cdblaunch.Start())
             PrintfModule.PrintFormatToStringThen<Unit, Unit>(new FileUtilities.MessageThrower(), new PrintfFormat<Unit, Unit, string, Unit, Unit>("cdblauncher process failed to start"));
-          // Only the first two lines of the launcher's output are traced.
+          // Only the first two lines of the launcher's output are traced; the rest, and its
+          // errors, are read and dropped, so that the launcher never waits on a full pipe.
+          cdblaunch.StandardError.ReadToEndAsync();
           GDBAdapter.Log.GDBTrace.Invoke(cdblaunch.StandardOutput.ReadLine()); //read the first line
           GDBAdapter.Log.GDBTrace.Invoke(cdblaunch.StandardOutput.ReadLine());
+          cdblaunch.StandardOutput.ReadToEndAsync();
           cdblaunch.WaitForExit();
           Thread.Sleep(1000); // idle a little bit to ensure that the target is knocked up
         }
