@@ -34,6 +34,13 @@ namespace GDBAdapter.Tests
                 Assert.True(engine.Process.GetSourceInformation(frames[1], ref file, ref function, ref line, ref args, ref locals));
                 var source = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "programs", "inspect.c");
                 Assert.Equal((source, "main", 16u, 0u, 3u), (file, function, line, args, locals));
+
+                // A stop selects frame 0 again, here one that raises no event.
+                engine.Process.StackSelectFrame(frames[1]);
+                engine.Process.Session.ExecuteCommand("-exec-until 9");
+                System.Threading.Thread.Sleep(500);
+                engine.Process.StackSelectFrame(frames[1]);
+                Assert.Equal("1", engine.Process.Session.StackInfoFrame()["level"].String);
             }
         }
 

@@ -420,6 +420,8 @@ namespace GDBAdapter
         public void Stopped()
         {
             this.m_isStopped = true;
+            // GDB selects frame 0 at every stop.
+            this.m_selectedFrame = 0;
         }
         public bool IsStopped()
         {
