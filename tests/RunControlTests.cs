@@ -124,6 +124,10 @@ namespace GDBAdapter.Tests
                 Assert.Same(engine.Thread, engine.Next("OnAsyncBreakComplete")[0]);
                 Assert.True(engine.Process.IsStopped);
                 Assert.Contains("main", engine.Thread.StackFrames.Select(f => f.FunctionName));
+
+                // With no interrupt helper found, a pause sends nothing and throws nothing.
+                engine.Process.Session.m_ctrlcExe = "";
+                engine.Process.Break();
             }
         }
 

@@ -389,18 +389,19 @@ namespace GDBAdapter
         }
         public void ExecBreak()
         {
-            // The ctrlc helper gets GDB's process id and is awaited. If it fails to start, this
-            // returns without waiting.
+            // The ctrlc helper gets GDB's process id and is awaited. If none was found or it fails
+            // to start, this returns without waiting.
             var ctrlcProc = new Process();
             ctrlcProc.StartInfo.FileName = m_ctrlcExe;
             ctrlcProc.StartInfo.Arguments = m_gdbProcess.Id.ToString();
             ctrlcProc.StartInfo.UseShellExecute = false;
             ctrlcProc.StartInfo.CreateNoWindow = true;
-            var isStopped = ctrlcProc.Start();
+            var isStopped = m_ctrlcExe.Length > 0 && ctrlcProc.Start();
 
             if (isStopped)
             {
                 ctrlcProc.WaitForExit();
+                ctrlcProc.Dispose();
                 return;
             }
             else
