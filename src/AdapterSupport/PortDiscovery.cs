@@ -243,8 +243,8 @@ namespace AdapterSupport
             /// </summary>
             public override GDBAdapter.PortDetails Invoke(string x)
             {
-                RegistryKey deviceKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(("SYSTEM\\CurrentControlSet\\Enum\\" + x));
-                RegistryKey parametersKey = deviceKey.OpenSubKey("Device Parameters");
+                using RegistryKey deviceKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(("SYSTEM\\CurrentControlSet\\Enum\\" + x));
+                using RegistryKey parametersKey = deviceKey.OpenSubKey("Device Parameters");
                 // Splitting on both '&' and '\' flattens the path: "A\B&C\D&E&F" gives
                 // A,B,C,D,E,F, so vendor is B, product is C and instance is F (indexes 1, 2 and
                 // 5).
@@ -285,7 +285,7 @@ namespace AdapterSupport
             {
                 // Throws if subkey x or its DeviceInstance value is missing, because both calls
                 // return null in that case.
-                RegistryKey subKey = matchValue.OpenSubKey(x);
+                using RegistryKey subKey = matchValue.OpenSubKey(x);
                 return subKey.GetValue("DeviceInstance").ToString();
             }
         }
@@ -305,7 +305,7 @@ namespace AdapterSupport
             {
                 // A missing "<x>\#\Control" key means the instance is not linked. If the key
                 // exists but has no Linked value, the ToString call on the null result throws.
-                RegistryKey controlKey = matchValue.OpenSubKey((x + "\\#\\Control"));
+                using RegistryKey controlKey = matchValue.OpenSubKey((x + "\\#\\Control"));
                 if ((LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<RegistryKey>(controlKey, null) == false))
                 {
                     // Compares the value's text, so only a value that renders as "1" counts as

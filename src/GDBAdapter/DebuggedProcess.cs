@@ -131,8 +131,7 @@ namespace GDBAdapter
 
 		public DebuggedModule[] GetModules()
 		{
-			DebuggedModule[] modules = new DebuggedModule[1];
-			modules[0] = _entryModule;
+			DebuggedModule[] modules = _moduleList.ToArray();
 			return modules;
 		}	// GetModules
 
@@ -540,6 +539,8 @@ namespace GDBAdapter
 			if (!disposed)
 			{
 				disposed = true;
+				// GDB leaves, and the program with it, unless it has gone already.
+				_gdbSession.Terminate();
 				return;
 			}
 

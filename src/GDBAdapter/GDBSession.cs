@@ -509,7 +509,7 @@ namespace GDBAdapter
         {
             var command = @"-var-list-children " + name;
             var _res = ExecuteCommandWithTimeout(command, null);
-            if(_res is MIAst.ResultRecord.Done done)
+            if(_res is MIAst.ResultRecord.Done done && done.item.ContainsKey("children"))
             {
                 FSharpMap<string, MIAst.Value> fields = done.item;
                 return fields["children"]["child"].Multi;

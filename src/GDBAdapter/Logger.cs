@@ -49,11 +49,12 @@ namespace GDBAdapter {
         public FSharpFunc<TFormat, Unit> Printfn<TFormat>(PrintfFormat<FSharpFunc<TFormat, Unit>, TextWriter, Unit, Unit> fmt)
         {
 
-            // Locks on the Logger instance so that concurrent callers build their formatters one
-            // at a time.
+            // Locks on the Logger instance so that concurrent callers build their formatters, and
+            // write their lines, one at a time.
             lock (this)
             {
-                return ExtraTopLevelOperators.PrintFormatLineToTextWriter(textwriter.Value, fmt);
+                var print = ExtraTopLevelOperators.PrintFormatLineToTextWriter(textwriter.Value, fmt);
+                return FSharpFunc<TFormat, Unit>.FromConverter(x => { lock (this) { return print.Invoke(x); } });
             }
         }
 
@@ -62,7 +63,8 @@ namespace GDBAdapter {
 
             lock (this)
             {
-                return ExtraTopLevelOperators.PrintFormatToTextWriter(textwriter.Value, fmt);
+                var print = ExtraTopLevelOperators.PrintFormatToTextWriter(textwriter.Value, fmt);
+                return FSharpFunc<TFormat, Unit>.FromConverter(x => { lock (this) { return print.Invoke(x); } });
             }
         }
     }
