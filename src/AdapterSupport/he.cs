@@ -20,14 +20,11 @@ namespace AdapterSupport
         {
             public override Unit Invoke(string line)
             {
-                // Printfn needs the file; the lock keeps lines from the reader thread and from
-                // commands whole.
+                // Printfn needs the file; it writes under its own lock, so lines from the reader
+                // thread and from commands stay whole.
                 if (bow.textwriter != null)
                 {
-                    lock (bow)
-                    {
-                        bow.Printfn(new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("%s")).Invoke(line);
-                    }
+                    bow.Printfn(new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("%s")).Invoke(line);
                 }
                 return null;
             }
