@@ -30,7 +30,7 @@ namespace GDBAdapter.Tests
         [Fact]
         public void TraceLogHoldsCommandsAndGdbLinesOnlyWhenItsFileExists()
         {
-            var log = AdapterSupport.he.LogFile;
+            var log = AdapterSupport.TraceLog.LogFile;
             File.Delete(log);
             Assert.NotNull(Log.GDBTrace); // this domain's log stays off
 

@@ -14,13 +14,13 @@ namespace GDBAdapter
         /// Read through on every access; this class holds no copy of the logger.
         /// </summary>
         [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Value)]
-        internal static Logger gdbOutputLogger => AdapterSupport.he.bow;
+        internal static Logger gdbOutputLogger => AdapterSupport.TraceLog.Logger;
 
         /// <summary>
         /// Trace sink taking a single string. Like gdbOutputLogger, it is fetched on every access.
         /// </summary>
         [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Value)]
-        public static Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> GDBTrace => AdapterSupport.he.box;
+        public static Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.Unit> GDBTrace => AdapterSupport.TraceLog.Trace;
 
         [global::System.Serializable]
         internal class DebugFormatter<T> : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.Unit>, System.IO.TextWriter, Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.Unit>>

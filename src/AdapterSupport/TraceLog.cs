@@ -5,16 +5,16 @@ using GDBAdapter;
 namespace AdapterSupport
 {
     /// <summary>
-    /// The trace log: bow is the Logger on GDBAdapter.log in the temporary folder, which writes
-    /// only when that file exists; box writes each string it gets into it as one line.
+    /// The trace log: Logger writes to GDBAdapter.log in the temporary folder, only when that file
+    /// exists; Trace writes each string it gets into it as one line.
     /// </summary>
-    internal static class he
+    internal static class TraceLog
     {
         internal static readonly string LogFile = Path.Combine(Path.GetTempPath(), "GDBAdapter.log");
 
-        internal static Logger bow { get; } = new Logger(LogFile);
+        internal static Logger Logger { get; } = new Logger(LogFile);
 
-        internal static FSharpFunc<string, Unit> box { get; } = new TraceLine();
+        internal static FSharpFunc<string, Unit> Trace { get; } = new TraceLine();
 
         internal class TraceLine : FSharpFunc<string, Unit>
         {
@@ -22,9 +22,9 @@ namespace AdapterSupport
             {
                 // Printfn needs the file; it writes under its own lock, so lines from the reader
                 // thread and from commands stay whole.
-                if (bow.textwriter != null)
+                if (Logger.textwriter != null)
                 {
-                    bow.Printfn(new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("%s")).Invoke(line);
+                    Logger.Printfn(new PrintfFormat<FSharpFunc<string, Unit>, TextWriter, Unit, Unit>("%s")).Invoke(line);
                 }
                 return null;
             }
