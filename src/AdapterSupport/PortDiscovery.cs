@@ -11,7 +11,7 @@ namespace AdapterSupport
     {
         
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly GDBAdapter._DeviceManager DeviceManager;
+        internal static readonly GDBAdapter.DeviceManager DeviceManager;
         
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static int LookupCount;
@@ -177,7 +177,7 @@ namespace AdapterSupport
         /// </summary>
         static PortDiscovery()
         {
-            DeviceManager = new GDBAdapter._DeviceManager();
+            DeviceManager = new GDBAdapter.DeviceManager();
         }
         
         [global::System.Serializable]

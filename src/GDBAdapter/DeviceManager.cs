@@ -7,15 +7,18 @@ using AdapterSupport;
 
 namespace GDBAdapter
 {
-    public class _DeviceManager
+    public class DeviceManager
     {
         internal String ModemGUID;
         internal String PortsGUID;
 
+        /// <summary>The one device manager, the one that PortDiscovery creates.</summary>
+        public static DeviceManager Instance => PortDiscovery.DeviceManager;
+
         /// <summary>
         /// Registry device-class keys under DeviceClasses are named by these interface GUIDs.
         /// </summary>
-        public _DeviceManager()
+        public DeviceManager()
         {
             ModemGUID = "{2c7089aa-2e0e-11d1-b114-00c04fc2aae4}";
             PortsGUID = "{86e0d1e0-8089-11d0-9ce4-08003e301f73}";
@@ -113,14 +116,5 @@ namespace GDBAdapter
             var port = SeqModule.TryFind(new PortDiscovery.IsDiagnosticsPort(), GetPorts(PortsGUID));
             return port;
         }
-    }
-}
-
-namespace GDBAdapter
-{
-    /// <summary>The one device manager, the one that PortDiscovery creates.</summary>
-    public static class DeviceManager
-    {
-        public static _DeviceManager Instance => PortDiscovery.DeviceManager;
     }
 }
