@@ -91,9 +91,9 @@ namespace AdapterSupport
         /// Uses the same field order and ordinal rules as ComparePortsWithComparer, so both give
         /// the same result for any pair.
         /// </summary>
-        internal static int ComparePortsByFields(GDBAdapter.PortDetails @this, GDBAdapter.PortDetails objTemp, Microsoft.FSharp.Core.Unit unitVar)
+        internal static int ComparePortsByFields(GDBAdapter.PortDetails @this, GDBAdapter.PortDetails obj, Microsoft.FSharp.Core.Unit unitVar)
         {
-            int vendorOrder = string.CompareOrdinal(@this.VendorCode, objTemp.VendorCode);
+            int vendorOrder = string.CompareOrdinal(@this.VendorCode, obj.VendorCode);
             if ((vendorOrder < 0))
             {
                 return vendorOrder;
@@ -106,7 +106,7 @@ namespace AdapterSupport
                 }
                 else
                 {
-                    int productOrder = string.CompareOrdinal(@this.ProductCode, objTemp.ProductCode);
+                    int productOrder = string.CompareOrdinal(@this.ProductCode, obj.ProductCode);
                     if ((productOrder < 0))
                     {
                         return productOrder;
@@ -119,7 +119,7 @@ namespace AdapterSupport
                         }
                         else
                         {
-                            int instanceOrder = string.CompareOrdinal(@this.InstanceKey, objTemp.InstanceKey);
+                            int instanceOrder = string.CompareOrdinal(@this.InstanceKey, obj.InstanceKey);
                             if ((instanceOrder < 0))
                             {
                                 return instanceOrder;
@@ -132,7 +132,7 @@ namespace AdapterSupport
                                 }
                                 else
                                 {
-                                    int portOrder = string.CompareOrdinal(@this.PortName, objTemp.PortName);
+                                    int portOrder = string.CompareOrdinal(@this.PortName, obj.PortName);
                                     if ((portOrder < 0))
                                     {
                                         return portOrder;
@@ -145,7 +145,7 @@ namespace AdapterSupport
                                         }
                                         else
                                         {
-                                            return string.CompareOrdinal(@this.Description, objTemp.Description);
+                                            return string.CompareOrdinal(@this.Description, obj.Description);
                                         }
                                     }
                                 }

@@ -7,16 +7,16 @@ namespace GDBAdapter {
     /// <summary>
     /// The semaphore count tracks posted items, so Get blocks until a Post or the timeout.
     /// </summary>
-    public class MsgQ<a> {
-        internal Queue<a> Messages;
+    public class MsgQ<T> {
+        internal Queue<T> Messages;
         internal Semaphore sem;
 
         public MsgQ() {
-            this.Messages = new Queue<a>();
+            this.Messages = new Queue<T>();
             this.sem = new Semaphore(0, int.MaxValue);
         }
 
-        public void Post(a msg)
+        public void Post(T msg)
         {
             lock(Messages)
             {
@@ -27,7 +27,7 @@ namespace GDBAdapter {
             sem.Release();
         }
 
-        public FSharpOption<a> Get(int timeout)
+        public FSharpOption<T> Get(int timeout)
         {
             // timeout is in milliseconds; -1 waits forever. A timeout returns None.
             if (sem.WaitOne(timeout, false))

@@ -59,7 +59,7 @@ namespace GDBAdapter
         /// </summary>
         public Int32 CompareTo(PortDetails obj)
         {
-            if ((object) obj == null)
+            if (obj == null)
                 return 1;
             else
             {
@@ -80,12 +80,12 @@ namespace GDBAdapter
         /// </summary>
         public Int32 CompareTo(object obj, System.Collections.IComparer comp)
         {
-            var a = (PortDetails)obj;
-            if ( (object)obj == null)
+            var other = (PortDetails)obj;
+            if (obj == null)
                 return 1;
             else
             {
-               return PortDiscovery.ComparePortsByFields(this, a, null);
+               return PortDiscovery.ComparePortsByFields(this, other, null);
             }
         }
 
@@ -111,17 +111,17 @@ namespace GDBAdapter
         public Boolean Equals(object obj, System.Collections.IEqualityComparer comp)
         {
             // Ordinal, null-aware comparison of all five fields. comp is ignored.
-            return obj is PortDetails ? string.Equals(VendorCode, ((PortDetails)obj).VendorCode) && string.Equals(ProductCode, ((PortDetails)obj).ProductCode) && string.Equals(InstanceKey, ((PortDetails)obj).InstanceKey) && string.Equals(PortName, ((PortDetails)obj).PortName) && string.Equals(Description, ((PortDetails)obj).Description) : false;
+            return obj is PortDetails other ? string.Equals(VendorCode, other.VendorCode) && string.Equals(ProductCode, other.ProductCode) && string.Equals(InstanceKey, other.InstanceKey) && string.Equals(PortName, other.PortName) && string.Equals(Description, other.Description) : false;
         }
 
         public Boolean Equals(PortDetails obj)
         {
-            return (object) obj != null && string.Equals(VendorCode, obj.VendorCode) && string.Equals(ProductCode, obj.ProductCode) && string.Equals(InstanceKey, obj.InstanceKey) && string.Equals(PortName, obj.PortName) && string.Equals(Description, obj.Description);
+            return obj != null && string.Equals(VendorCode, obj.VendorCode) && string.Equals(ProductCode, obj.ProductCode) && string.Equals(InstanceKey, obj.InstanceKey) && string.Equals(PortName, obj.PortName) && string.Equals(Description, obj.Description);
         }
 
         public override Boolean Equals(object obj)
         {
-            return obj is PortDetails ? Equals((PortDetails)obj) : false;
+            return obj is PortDetails other ? Equals(other) : false;
         }       
     }
 }

@@ -32,15 +32,15 @@ namespace GDBAdapter
         public Int32 CompareTo(PortPair obj)
         {
             // null sorts before any instance.
-            if ((object) obj == null)
+            if (obj == null)
                 return 1;
             else
             {
-                var c_cmp = String.CompareOrdinal(DiagPort, obj.DiagPort);
-                if (c_cmp < 0)
-                    return c_cmp;
-                else if (c_cmp > 0)
-                    return c_cmp;
+                var diagOrder = String.CompareOrdinal(DiagPort, obj.DiagPort);
+                if (diagOrder < 0)
+                    return diagOrder;
+                else if (diagOrder > 0)
+                    return diagOrder;
                 else return String.CompareOrdinal(ModemPort, obj.ModemPort);
             }
         }
@@ -54,17 +54,17 @@ namespace GDBAdapter
         public Int32 CompareTo(object obj, System.Collections.IComparer comp)
         {
             // comp is ignored; ordering is always ordinal.
-            var tupledArg = (PortPair)obj;
-            if ((object) obj == null)
+            var other = (PortPair)obj;
+            if (obj == null)
                 return 1;
             else
             {
-                var c_cmp = String.CompareOrdinal(DiagPort, tupledArg.DiagPort);
-                if (c_cmp < 0)
-                    return c_cmp;
-                else if (c_cmp > 0)
-                    return c_cmp;
-                else  return String.CompareOrdinal(this.ModemPort, tupledArg.ModemPort);
+                var diagOrder = String.CompareOrdinal(DiagPort, other.DiagPort);
+                if (diagOrder < 0)
+                    return diagOrder;
+                else if (diagOrder > 0)
+                    return diagOrder;
+                else  return String.CompareOrdinal(this.ModemPort, other.ModemPort);
             }
         }
 
@@ -87,17 +87,17 @@ namespace GDBAdapter
         public Boolean Equals(object obj, System.Collections.IEqualityComparer comp)
         {
             // comp is ignored; both fields are compared with string.Equals.
-            return obj is PortPair ? string.Equals(DiagPort, ((PortPair)obj).DiagPort) && string.Equals(ModemPort, ((PortPair)obj).ModemPort) : false;
+            return obj is PortPair other ? string.Equals(DiagPort, other.DiagPort) && string.Equals(ModemPort, other.ModemPort) : false;
         }
 
         public Boolean Equals(PortPair obj)
         {
-            return (object) obj != null && string.Equals(DiagPort, obj.DiagPort) && string.Equals(ModemPort, obj.ModemPort);
+            return obj != null && string.Equals(DiagPort, obj.DiagPort) && string.Equals(ModemPort, obj.ModemPort);
         }
 
         public override Boolean Equals(object obj)
         {
-            return obj is PortPair ? Equals((PortPair)obj) : false;
+            return obj is PortPair other ? Equals(other) : false;
         }
     }
 }

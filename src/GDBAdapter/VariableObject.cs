@@ -60,16 +60,16 @@ namespace GDBAdapter
 
         internal VariableInformation[] GetChildren()
         {
-            bool isAEC;
+            bool tooManyChildren;
             if (Attributes.ContainsKey("numchild"))
-                isAEC = Microsoft.FSharp.Core.LanguagePrimitives.ParseInt32(Attributes["numchild"].String) > MAX_CHILDREN;
+                tooManyChildren = Microsoft.FSharp.Core.LanguagePrimitives.ParseInt32(Attributes["numchild"].String) > MAX_CHILDREN;
             else
-                isAEC = false;
+                tooManyChildren = false;
 
             // Children are not fetched when the reported count exceeds MAX_CHILDREN or the type is
             // an AECHAR string, so the debugger is never asked to enumerate a huge aggregate or
             // the elements of a string shown as text.
-            IEnumerable<MIAst.Value> varListChildren = isAEC || IsAECHARString()
+            IEnumerable<MIAst.Value> varListChildren = tooManyChildren || IsAECHARString()
                 ? FSharpList<MIAst.Value>.Empty
                 : debuggedProcess._gdbSession.VarListChildren(Attributes["name"].String);
 
