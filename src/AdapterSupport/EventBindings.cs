@@ -26,7 +26,7 @@ namespace AdapterSupport
             // Empties the queue by taking one item at a time until none remain.
             while (x.Messages.Count > 0)
             {
-                FSharpOption<T> r = x.Get(1);
+                x.Get(1);
             }
         }
 
@@ -120,7 +120,7 @@ namespace AdapterSupport
                     var curLine = @this.gdbProcess.StandardOutput.ReadLine();
                     // A null line means GDB's output has closed; the loop keeps polling until
                     // cancellation is requested.
-                    if (false == Object.Equals(curLine, null))
+                    if (curLine != null)
                     {
                         Log.GDBTrace.Invoke(curLine);
                         var lexbuf = LexBuffer<char>.FromString(curLine);

@@ -306,7 +306,7 @@ namespace AdapterSupport
                 // A missing "<x>\#\Control" key means the instance is not linked. If the key
                 // exists but has no Linked value, the ToString call on the null result throws.
                 using RegistryKey controlKey = matchValue.OpenSubKey((x + "\\#\\Control"));
-                if ((LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<RegistryKey>(controlKey, null) == false))
+                if (controlKey != null)
                 {
                     // Compares the value's text, so only a value that renders as "1" counts as
                     // linked.

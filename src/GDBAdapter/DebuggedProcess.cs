@@ -131,8 +131,7 @@ namespace GDBAdapter
 
 		public DebuggedModule[] GetModules()
 		{
-			DebuggedModule[] modules = _moduleList.ToArray();
-			return modules;
+			return _moduleList.ToArray();
 		}	// GetModules
 
 		public string[] ReadMemory(uint startAddress, uint byteCount)
@@ -256,7 +255,7 @@ namespace GDBAdapter
 				{
 					// The entry is dropped only after GDB confirms the delete, so a failed delete
 					// keeps the mapping.
-					bool removed = this._bkpts.Remove(entry.Key);
+					this._bkpts.Remove(entry.Key);
 				}
 				else
 					Log.GDBTrace.Invoke("RemoveBreakpoint error" + result.ToString());
@@ -450,7 +449,7 @@ namespace GDBAdapter
 				if (this._moduleList.FindIndex(d => d.Name == result["id"].String) >= 0)
 				{
 					DebuggedModule module = this._moduleList.Find(d => d.Name == result["id"].String);
-					bool removed = this._moduleList.Remove(module);
+					this._moduleList.Remove(module);
 					_callback.OnModuleUnload(module);
 				}
 			}

@@ -85,12 +85,10 @@ namespace GDBAdapter
             {
                 var subKeys = dcClassKey.GetSubKeyNames();
 
-                var r = SeqModule.Map(new PortDiscovery.PortDetailsReader(),
+                return SeqModule.Map(new PortDiscovery.PortDetailsReader(),
                     SeqModule.Filter(new PortDiscovery.IsUsbInstance(),
                         SeqModule.Map(new PortDiscovery.InstanceIdReader(dcClassKey),
                             SeqModule.Filter(new PortDiscovery.IsLinkedInstance(dcClassKey), subKeys))));
-
-                return r;
             }
             else
             {
@@ -107,14 +105,12 @@ namespace GDBAdapter
                 return null;
 
             var port = portO.Value;
-            var pd = SeqModule.TryFind(new PortDiscovery.PortMatcher(matchString, port), GetPorts(deviceClassGUID));
-            return pd;
+            return SeqModule.TryFind(new PortDiscovery.PortMatcher(matchString, port), GetPorts(deviceClassGUID));
         }
 
         internal FSharpOption<PortDetails> FindADiagPort()
         {
-            var port = SeqModule.TryFind(new PortDiscovery.IsDiagnosticsPort(), GetPorts(PortsGUID));
-            return port;
+            return SeqModule.TryFind(new PortDiscovery.IsDiagnosticsPort(), GetPorts(PortsGUID));
         }
     }
 }

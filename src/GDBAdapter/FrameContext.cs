@@ -113,10 +113,8 @@ namespace GDBAdapter
             if (!this.disposed)
             {
                 this.disposed = true;
-                VariableInformation[] array = this.args;
-                SeqModule.Iterate<VariableInformation>(new VariableDisposers.VariableInformationDisposer(), array);
-                array = this.locals;
-                SeqModule.Iterate<VariableInformation>(new VariableDisposers.VariableInformationCloser(), array);
+                SeqModule.Iterate<VariableInformation>(new VariableDisposers.VariableInformationDisposer(), this.args);
+                SeqModule.Iterate<VariableInformation>(new VariableDisposers.VariableInformationCloser(), this.locals);
                 return;
             }
         }

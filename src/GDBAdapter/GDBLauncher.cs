@@ -30,11 +30,11 @@ namespace GDBAdapter {
           var cdblaunch = new Process();
           cdblaunch.StartInfo.FileName = GetCDBLauncher();
           var argStr = new StringBuilder(launchInfo.LaunchParam + " -mod " + launchInfo.primaryModule);
-          var launcherCommand = argStr.Append(AdditionalModules(launchInfo.SoLibPath, launchInfo.primaryModule));
+          argStr.Append(AdditionalModules(launchInfo.SoLibPath, launchInfo.primaryModule));
           var appId = launchInfo.launchParams["APPID"];
           // -app is appended only for a non-empty APPID.
           if (appId != null && appId.Length != 0)
-            launcherCommand = argStr.Append(" -app " + launchInfo.launchParams["APPID"]);
+            argStr.Append(" -app " + appId);
           cdblaunch.StartInfo.Arguments = argStr.ToString();
           cdblaunch.StartInfo.UseShellExecute = false;
           cdblaunch.StartInfo.RedirectStandardInput = true;

@@ -32,8 +32,7 @@ namespace GDBAdapter
             m_gdbProcess.StartInfo.RedirectStandardError = true;
             m_gdbProcess.StartInfo.CreateNoWindow = true;
 
-            var result = m_gdbProcess.Start();
-            if (!result)
+            if (!m_gdbProcess.Start())
             {
                 PrintfModule.PrintFormatToStringThen<Unit, Unit>(new GdbCommands.MessageRaiser(), new PrintfFormat<Unit, Unit, string, Unit, Unit>("GDB process failed to start"));
             }
@@ -72,8 +71,7 @@ namespace GDBAdapter
             // The prompt is read synchronously before the background reader starts, so the two
             // never compete for GDB's standard output.
             m_outputReader.WaitForPrompt();//flush the gdb prompt
-            var worker = this.m_outputReader;
-            worker.worker.RunWorkerAsync();
+            m_outputReader.worker.RunWorkerAsync();
         }
 
         public Process Process
@@ -90,12 +88,10 @@ namespace GDBAdapter
             // connected.
             IsConnected = true;
 
-            MIAst.ResultRecord res;
-
             if (m_launchInfo.SoLibPath.Length > 0)
             {
                 //set source pathes
-                res = this.ExecuteCommand(@"set solib-search-path " + m_launchInfo.SoLibPath);
+                this.ExecuteCommand(@"set solib-search-path " + m_launchInfo.SoLibPath);
             }
             else
             {
@@ -106,16 +102,15 @@ namespace GDBAdapter
             {
                 System.Threading.Thread.Sleep(1000);
                 //connect to remote target
-                var t = m_launchInfo.ConnectionTimeout;
-                res = ExecuteCommand(@"set remotetimeout " + t.ToString());
-                res = ExecuteCommand(@"set target-wide-charset UTF-16");
+                ExecuteCommand(@"set remotetimeout " + m_launchInfo.ConnectionTimeout.ToString());
+                ExecuteCommand(@"set target-wide-charset UTF-16");
                 // Three times the remote timeout plus one second, in milliseconds. For example, a
                 // ConnectionTimeout of 5 gives (5 + 1) * 1000 * 3 = 18000.
                 int timeout = (((int)m_launchInfo.ConnectionTimeout + 1) * 1000) * 3;
-                res = this.ExecuteCommandWithTimeout(@"target remote " + m_launchInfo.RemoteTarget, Microsoft.FSharp.Core.FSharpOption<int>.Some(timeout));
+                this.ExecuteCommandWithTimeout(@"target remote " + m_launchInfo.RemoteTarget, Microsoft.FSharp.Core.FSharpOption<int>.Some(timeout));
                 // After the connection attempt, the remote timeout goes back to 10 seconds for
                 // later packets.
-                res = ExecuteCommand(@"set remotetimeout 10");
+                ExecuteCommand(@"set remotetimeout 10");
             }
             else
             {
@@ -150,9 +145,8 @@ namespace GDBAdapter
             IsConnected = false;
             try
             {
-                var worker = this.m_outputReader;
-                worker.completed = true;
-                worker.worker.CancelAsync();
+                m_outputReader.completed = true;
+                m_outputReader.worker.CancelAsync();
 
                 if (!m_gdbProcess.HasExited)
                 {
@@ -288,8 +282,7 @@ namespace GDBAdapter
             {
                 if(done.item.ContainsKey("locals"))
                 {
-                    var mp = done.item;
-                    return mp["locals"].List;
+                    return done.item["locals"].List;
                 }
             }
             return FSharpList<MIAst.Value>.Empty;
@@ -317,8 +310,7 @@ namespace GDBAdapter
             {
                 if (done.item.ContainsKey("frame"))
                 {
-                    var mp = done.item;
-                    return mp["frame"].Map;
+                    return done.item["frame"].Map;
                 }
             }
             return MapModule.Empty<string, MIAst.Value>();
@@ -337,8 +329,7 @@ namespace GDBAdapter
             {
                 if (done.item.ContainsKey("stack-args"))
                 {
-                    var mp = done.item;
-                    return mp["stack-args"]["frame"]["args"].List;
+                    return done.item["stack-args"]["frame"]["args"].List;
                 }
             }
             return FSharpList<MIAst.Value>.Empty;
@@ -351,8 +342,7 @@ namespace GDBAdapter
             {
                 if (done.item.ContainsKey("depth"))
                 {
-                    var mp = done.item;
-                    return LanguagePrimitives.ParseInt32(mp["depth"].String);
+                    return LanguagePrimitives.ParseInt32(done.item["depth"].String);
                 }
             }
             // If the depth cannot be read, one frame is assumed.
@@ -364,7 +354,7 @@ namespace GDBAdapter
             if (frame != m_selectedFrame)
             {
                 var command = @"-stack-select-frame " + frame.ToString();
-                var _res = ExecuteCommandWithTimeout(command, null);
+                ExecuteCommandWithTimeout(command, null);
                 m_selectedFrame = frame;
             }
         }
@@ -372,7 +362,7 @@ namespace GDBAdapter
         {
             m_isStopped = false;
             var command = @"-exec-run";
-            var res = this.ExecuteCommandWithTimeout(command, null);
+            this.ExecuteCommandWithTimeout(command, null);
         }
         public void ExecInterrupt()
         {
@@ -396,9 +386,7 @@ namespace GDBAdapter
             ctrlcProc.StartInfo.Arguments = m_gdbProcess.Id.ToString();
             ctrlcProc.StartInfo.UseShellExecute = false;
             ctrlcProc.StartInfo.CreateNoWindow = true;
-            var isStopped = m_ctrlcExe.Length > 0 && ctrlcProc.Start();
-
-            if (isStopped)
+            if (m_ctrlcExe.Length > 0 && ctrlcProc.Start())
             {
                 ctrlcProc.WaitForExit();
                 ctrlcProc.Dispose();
@@ -411,12 +399,12 @@ namespace GDBAdapter
         {
             // The wait is at most one second, and the result is ignored, so the caller continues
             // even if no interrupt was signalled.
-            var res = this.m_interruptSem.WaitOne(1000);
+            this.m_interruptSem.WaitOne(1000);
         }
         public void Interrupted()
         {
             // This pairs with WaitForInterrupt, and each call releases one waiter.
-            var res = this.m_interruptSem.Release();
+            this.m_interruptSem.Release();
         }
         public void Stopped()
         {
@@ -426,27 +414,26 @@ namespace GDBAdapter
         }
         public bool IsStopped()
         {
-            var stopped = m_isStopped;
-            return stopped;
+            return m_isStopped;
         }
         public void ExecContinue()
         {
             // The flag is cleared before the command is sent. Only Stopped sets it back.
             m_isStopped = false;
             var command = @"-exec-continue";
-            var res = this.ExecuteCommandWithTimeout(command, null);
+            this.ExecuteCommandWithTimeout(command, null);
         }
         public void ExecStep()
         {
             m_isStopped = false;
             var command = @"-exec-step";
-            var res = this.ExecuteCommandWithTimeout(command, null);
+            this.ExecuteCommandWithTimeout(command, null);
         }
         public void ExecNext()
         {
             m_isStopped = false;
             var command = @"-exec-next";
-            var res = this.ExecuteCommandWithTimeout(command, null);
+            this.ExecuteCommandWithTimeout(command, null);
         }
         /// <summary>
         /// Runs the rest of the innermost function; the step ends with its function-finished stop.
@@ -486,9 +473,9 @@ namespace GDBAdapter
             var command = @"-var-create " + name + @" " + frameAddr + @" " + expression;
             var _res = ExecuteCommandWithTimeout(command, null);
             FSharpMap<string, MIAst.Value> result;
-            if(_res is MIAst.ResultRecord.Done)
+            if(_res is MIAst.ResultRecord.Done done)
             {
-                result = ((MIAst.ResultRecord.Done)_res).item;
+                result = done.item;
             }
             else
             {
@@ -503,7 +490,7 @@ namespace GDBAdapter
         public void VarDelete(string name)
         {
             var command = @"-var-delete " + name;
-            var _res = ExecuteCommandWithTimeout(command, null);
+            ExecuteCommandWithTimeout(command, null);
         }
         public FSharpList<MIAst.Value> VarListChildren(string name)
         {
@@ -511,8 +498,7 @@ namespace GDBAdapter
             var _res = ExecuteCommandWithTimeout(command, null);
             if(_res is MIAst.ResultRecord.Done done && done.item.ContainsKey("children"))
             {
-                FSharpMap<string, MIAst.Value> fields = done.item;
-                return fields["children"]["child"].Multi;
+                return done.item["children"]["child"].Multi;
             }
             return FSharpList<MIAst.Value>.Empty;
         }
@@ -522,10 +508,9 @@ namespace GDBAdapter
             var _res = ExecuteCommandWithTimeout(command, null);
             if(_res is MIAst.ResultRecord.Done done)
             {
-                FSharpMap<string, MIAst.Value> fields = done.item;
-                if (fields.ContainsKey("value"))
+                if (done.item.ContainsKey("value"))
                 {
-                    return fields["value"].String;
+                    return done.item["value"].String;
                 }
                 else
                 {
@@ -541,10 +526,9 @@ namespace GDBAdapter
             var _res = ExecuteCommandWithTimeout(command, null);
             if (_res is MIAst.ResultRecord.Done done)
             {
-                FSharpMap<string, MIAst.Value> fields = done.item;
-                if (fields.ContainsKey("path_expr"))
+                if (done.item.ContainsKey("path_expr"))
                 {                    
-                    return fields["path_expr"].String;
+                    return done.item["path_expr"].String;
                 }
                 return "No path_expr";
             }
@@ -556,10 +540,9 @@ namespace GDBAdapter
             var _res = ExecuteCommandWithTimeout(command, null);
             if (_res is MIAst.ResultRecord.Done done)
             {
-                FSharpMap<string, MIAst.Value> fields = done.item;
-                if (fields.ContainsKey("value"))
+                if (done.item.ContainsKey("value"))
                 {
-                    return fields["value"].String;
+                    return done.item["value"].String;
                 }
                 return "No value";
             }
@@ -571,9 +554,8 @@ namespace GDBAdapter
             var _res = ExecuteCommandWithTimeout(command,null);
             if(_res is MIAst.ResultRecord.Done done)
             {
-                var fields = done.item;
                 // Empty register names are dropped from the list.
-                return ListModule.Filter<string>(new GdbCommands.NonEmptyStringPredicate(), ListModule.Map<MIAst.Value,string>(new GdbCommands.ValueStringSelector(),fields["register-names"].List));
+                return ListModule.Filter<string>(new GdbCommands.NonEmptyStringPredicate(), ListModule.Map<MIAst.Value,string>(new GdbCommands.ValueStringSelector(),done.item["register-names"].List));
             }
             return FSharpList<string>.Empty;
         }
@@ -584,8 +566,7 @@ namespace GDBAdapter
             var _res = ExecuteCommandWithTimeout(command, null);
             if (_res is MIAst.ResultRecord.Done done)
             {
-                var fields = done.item;
-                return ListModule.Map<MIAst.Value, string>(new GdbCommands.ValueContentSelector(), fields["register-values"].List);
+                return ListModule.Map<MIAst.Value, string>(new GdbCommands.ValueContentSelector(), done.item["register-values"].List);
             }
             return FSharpList<string>.Empty;
         }

@@ -26,18 +26,17 @@ namespace GDBAdapter
             this.exe = exe;
             this.dir = dir;
 
-            string exe1 = this.exe;
             launchParams = MapModule.OfSeq(SeqModule.Map(new KeyValueParsing.KeyValueSplitter(), options.Split(new Char[] {'\r', '\n'})));
 
             // Throws ArgumentException when exe is not an existing file, before any port lookup
             // happens.
-            if (!File.Exists(exe1))
-                throw new ArgumentException(exe1 + " does not exist");
+            if (!File.Exists(exe))
+                throw new ArgumentException(exe + " does not exist");
 
-            primaryModule = Path.GetFileNameWithoutExtension(exe1);
+            primaryModule = Path.GetFileNameWithoutExtension(exe);
             // A ".elf" extension, in any case, marks a phone target. Such a target must supply
             // TARGETDEVICE, or the map indexer throws.
-            isDeviceTarget = String.Compare(".elf", Path.GetExtension(exe1), true) == 0;
+            isDeviceTarget = String.Compare(".elf", Path.GetExtension(exe), true) == 0;
 
             String targetDevice;
             if (isDeviceTarget)

@@ -14,7 +14,6 @@ namespace GDBAdapter {
         /// </summary>
         public Logger(String logFile)
         {
-            FSharpOption<StreamWriter> textwriter;
             try
             {
 
@@ -39,7 +38,6 @@ namespace GDBAdapter {
             {
                 textwriter = null;
             }
-            this.textwriter = textwriter;
         }
 
         public void NullPrint<TFormat, TRest>(TFormat fmt, TRest rest)

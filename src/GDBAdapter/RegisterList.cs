@@ -32,7 +32,7 @@ namespace GDBAdapter
             get
             {
                 // Null means the registers have not been fetched yet.
-                if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<VariableInformation[]>(this._children, null))
+                if (this._children == null)
                 {
                     this._children = this.GetRegisters();
                 }
