@@ -11,12 +11,12 @@ namespace GDBAdapter
     {
         public static FSharpList<Tuple<string, MIParser.token>> ids
         {
-            get { return AdapterSupport.Startup.MILexer.Ids; }
+            get { return AdapterSupport.MILexerTables.Ids; }
         }
 
         public static FSharpMap<string, MIParser.token> idsMap
         {
-            get { return AdapterSupport.Startup.MILexer.IdsMap; }
+            get { return AdapterSupport.MILexerTables.IdsMap; }
         }
 
         /// <summary>
@@ -39,17 +39,17 @@ namespace GDBAdapter
 
         public static ushort[][] trans
         {
-            get { return AdapterSupport.Startup.MILexer.Trans; }
+            get { return AdapterSupport.MILexerTables.Trans; }
         }
 
         public static ushort[] actions
         {
-            get { return AdapterSupport.Startup.MILexer.Actions; }
+            get { return AdapterSupport.MILexerTables.Actions; }
         }
 
         public static UnicodeTables _fslex_tables
         {
-            get { return AdapterSupport.Startup.MILexer.FslexTables; }
+            get { return AdapterSupport.MILexerTables.FslexTables; }
         }
 
         public static MIParser.token token(LexBuffer<char> lexbuf)

@@ -4,7 +4,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Text.Lexing;
 using GDBAdapter;
 
-namespace AdapterSupport.Startup
+namespace AdapterSupport
 {
     /// <summary>
     /// The values of the GDB/MI lexer: its keywords and its automaton. The rules are numbered as
@@ -12,7 +12,7 @@ namespace AdapterSupport.Startup
     /// blanks, 1-12 the characters ~ ^ @ &amp; * + , = { } [ ], 13 a newline, 14 a C string, 15 a
     /// word of letters, digits, '-' and '_', 16 the end of input.
     /// </summary>
-    public static class MILexer
+    public static class MILexerTables
     {
         public static FSharpList<Tuple<string, MIParser.token>> Ids { get; } = ListModule.OfArray(new[]
         {
@@ -29,7 +29,7 @@ namespace AdapterSupport.Startup
         public static ushort[] Actions { get; }
         public static UnicodeTables FslexTables { get; }
 
-        static MILexer()
+        static MILexerTables()
         {
             const ushort none = UnicodeTables.Sentinel;
             const int states = 25;
