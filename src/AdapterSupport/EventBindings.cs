@@ -134,7 +134,7 @@ namespace AdapterSupport
                             // Result records go to the queue that ExecuteWithTimeout reads; null
                             // records such as prompts are dropped; everything else goes to the
                             // out-of-band queue.
-                            if (curOutput is MIOutput.Result)
+                            if (curOutput is MIOutput.Result result)
                             {
                                 // A reply owed to a command that timed out is dropped.
                                 lock (@this.resultQ.Messages)
@@ -142,7 +142,7 @@ namespace AdapterSupport
                                     if (@this.lateResults > 0)
                                         @this.lateResults--;
                                     else
-                                        @this.resultQ.Post(((MIOutput.Result)curOutput).item);
+                                        @this.resultQ.Post(result.item);
                                 }
                             }
                             else if (curOutput is MIOutput._NullRecord)

@@ -13,12 +13,11 @@ namespace AdapterSupport
             }
 
             /// <summary>
-            /// Both disposers require every VariableInformation to implement IDisposable, or the
-            /// cast throws.
+            /// Both disposers call the Dispose that every VariableInformation has as an IDisposable.
             /// </summary>
             public override Unit Invoke(VariableInformation x)
             {
-                ((IDisposable)x).Dispose();
+                x.Dispose();
                 return null;
             }
         }
@@ -31,7 +30,7 @@ namespace AdapterSupport
 
             public override Unit Invoke(VariableInformation x)
             {
-                ((IDisposable)x).Dispose();
+                x.Dispose();
                 return null;
             }
         }
